@@ -122,7 +122,7 @@ namespace LegendOnlineCefClient.Tests
         }
     }
 
-    // Answers each connection's one request with Respond(request) and closes it. The certificate
+    // Answers each connection's one request with respond(request) and closes it. The certificate
     // is the proxy's own leaf for the name the client asks for, unless Certificate is set.
     internal sealed class Origin : IDisposable
     {
