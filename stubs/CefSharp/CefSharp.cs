@@ -93,7 +93,7 @@ namespace CefSharp.WinForms
             this.address = address;
         }
 
-        // Any HTTP status counts as a loaded page; it is GetSourceAsync's answer.
+        // The body of the loaded page, whatever its HTTP status.
         public Task<string> GetSourceAsync()
         {
             return Task.FromResult(source);
