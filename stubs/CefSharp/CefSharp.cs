@@ -13,7 +13,6 @@ namespace CefSharp
 {
     public enum LogSeverity
     {
-        Default,
         Disable
     }
 
