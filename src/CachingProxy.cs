@@ -460,16 +460,17 @@ namespace LegendOnlineCefClient
 
             // Upstream connections can fail transiently; a few quick retries with
             // a fresh connection usually recover.
+            bool upstreamOpened = false;
             for (int attempt = 1; attempt <= 3; attempt++)
             {
                 try
                 {
-                    // A retry after a partial client write would send a second response on the
-                    // same client stream. Retries are therefore meant for failures before any
-                    // response byte is relayed.
+                    // Only opening the upstream connection is retried. Once the request is sent, a
+                    // resend could run it twice or write a second response on the same client
+                    // stream, so a later failure ends the tunnel.
                     return await ServeRequestOnFreshUpstreamAsync();
                 }
-                catch (Exception ex) when ((ex is SocketException || ex is IOException) && attempt < 3)
+                catch (Exception ex) when ((ex is SocketException || ex is IOException) && attempt < 3 && !upstreamOpened)
                 {
                     Log(string.Format("{0}: {1} {2} - upstream connect attempt {3} failed ({4}), retrying",
                         host, method, RedactSensitiveQuery(path), attempt, DescribeException(ex)));
@@ -484,6 +485,7 @@ namespace LegendOnlineCefClient
             {
                 // Every request gets its own fresh upstream TCP+TLS connection.
                 var upstreamConnected = await OpenUpstreamConnectionAsync(host, token);
+                upstreamOpened = true;
                 // The connection is wrapped only so Dispose closes both the TLS stream and the TCP
                 // client. It is disposed in the finally and never returned to the pool.
                 PooledUpstreamConnection upstreamConnection = new PooledUpstreamConnection(upstreamConnected.Item1, upstreamConnected.Item2);
@@ -1065,6 +1067,16 @@ namespace LegendOnlineCefClient
                 // The cache is written after the client has the response. A write failure only
                 // loses the entry; it never affects the reply.
                 SaveToCache(cacheKey, statusLine, headers, body);
+                return true;
+            }
+
+            // 204 and 304 responses end at their header block, whatever their framing headers say.
+            // The upstream was asked to keep the connection alive, so no close follows them.
+            string[] statusParts = statusLine.Split(' ');
+            if (statusParts.Length > 1 && (statusParts[1] == "204" || statusParts[1] == "304"))
+            {
+                byte[] responseHeaders = Encoding.ASCII.GetBytes(BuildRelayedResponseHeaders(statusLine, headers));
+                await client.WriteAsync(responseHeaders, 0, responseHeaders.Length, token);
                 return true;
             }
 

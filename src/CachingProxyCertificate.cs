@@ -121,8 +121,16 @@ namespace LegendOnlineCefClient
 
                 rootCertificate = CreateRootCertificate();
 
-                // The .pfx carries the private key needed to sign leaves on later runs. The .cer
+                // The .pfx carries the private key needed to sign leaves on later runs, so only its
+                // owner may read it (Windows' per-user folder is private already). The .cer
                 // holds only the public half, exported as RootCertCerPath for installing.
+#if NET
+                if (!OperatingSystem.IsWindows())
+                {
+                    File.Create(RootCertPfxPath).Dispose();
+                    File.SetUnixFileMode(RootCertPfxPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                }
+#endif
                 File.WriteAllBytes(RootCertPfxPath, rootCertificate.Export(X509ContentType.Pfx));
                 File.WriteAllBytes(RootCertCerPath, rootCertificate.Export(X509ContentType.Cert));
 

@@ -214,6 +214,11 @@ namespace LegendOnlineCefClient
             {
                 File.WriteAllText(htmlPath, result.Html, Encoding.UTF8);
             }
+            else
+            {
+                // A body saved by an earlier run must not be reported as this run's.
+                File.Delete(htmlPath);
+            }
 
             string report = $"Verdict: {result.Verdict}\n"
                           + $"UsedProxy: {useProxy}\n"

@@ -12,6 +12,8 @@ namespace LegendOnlineCefClient.Tests
         {
             X509Certificate2 root = CachingProxyCertificate.GetOrCreateRootCertificate();
             Assert.Equal(root.RawData, File.ReadAllBytes(Path.Combine(AppPaths.UserDataDir, "proxy-ca.cer")));
+            // proxy-ca.pfx holds the root's private key, so only its owner may read it.
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(AppPaths.UserDataDir, "proxy-ca.pfx")));
 
             // A later run reloads proxy-ca.pfx.
             typeof(CachingProxyCertificate).GetField("rootCertificate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);

@@ -74,6 +74,8 @@ namespace LegendOnlineCefClient.Tests
             using (new Origin(request =>
                 request.StartsWith("GET /length") ? Ok("text/plain", "hello")
                 : request.StartsWith("GET /chunked") ? "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + chunks
+                : request.StartsWith("GET /unchanged") ? "HTTP/1.1 304 Not Modified\r\nContent-Length: 5\r\n\r\n"
+                : request.StartsWith("GET /nothing") ? "HTTP/1.1 204 No Content\r\n\r\n"
                 : "HTTP/1.1 200 OK\r\nConnection: keep-alive\r\n\r\nuntil the close"))
             using (SslStream tls = Tunnel(proxy, "localhost"))
             {
@@ -81,6 +83,11 @@ namespace LegendOnlineCefClient.Tests
                 Assert.EndsWith("\r\n\r\nhello", ReadResponse(tls));
                 Write(tls, Get("/chunked"));
                 Assert.EndsWith("\r\n\r\n" + chunks, ReadResponse(tls));
+                // 304 and 204 end at their header block, whatever their framing headers say.
+                Write(tls, Get("/unchanged"));
+                Assert.Equal("HTTP/1.1 304 Not Modified\r\nContent-Length: 5\r\nConnection: keep-alive\r\n\r\n", ReadHead(tls));
+                Write(tls, Get("/nothing"));
+                Assert.Equal("HTTP/1.1 204 No Content\r\nConnection: keep-alive\r\n\r\n", ReadHead(tls));
                 Write(tls, Get("/close"));
                 Assert.Equal("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nuntil the close", ReadResponse(tls));
             }
@@ -103,7 +110,7 @@ namespace LegendOnlineCefClient.Tests
         }
 
         [Fact]
-        public void An_origin_that_does_not_answer_is_tried_three_times_then_the_tunnel_closes()
+        public void Only_upstream_connects_are_retried_three_times_then_the_tunnel_closes()
         {
             Assert.Equal("", Fetch(proxy, "localhost", Get("/nobody-home")));
             Assert.True(SpinWait.SpinUntil(() => Log().Contains("TUNNEL FAILED: SocketException"), 5000));
@@ -111,6 +118,16 @@ namespace LegendOnlineCefClient.Tests
             Assert.Contains("localhost: GET /nobody-home - upstream connect attempt 1 failed", log);
             Assert.Contains("localhost: GET /nobody-home - upstream connect attempt 2 failed", log);
             Assert.DoesNotContain("localhost: GET /nobody-home - upstream connect attempt 3", log);
+
+            // An origin that breaks off mid-body has the request already: it is not sent again.
+            using (var origin = new Origin(_ => "HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nabc"))
+            using (SslStream tls = Tunnel(proxy, "localhost"))
+            {
+                Write(tls, "POST /order HTTP/1.1\r\nHost: localhost\r\nContent-Length: 1\r\n\r\nx");
+                Assert.Equal("HTTP/1.1 200 OK\r\nContent-Length: 10\r\nConnection: keep-alive\r\n\r\n", ReadHead(tls));
+                Assert.Equal("abc", ReadHead(tls));
+                Assert.Single(origin.Requests);
+            }
         }
 
         [Fact]
