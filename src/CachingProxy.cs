@@ -488,7 +488,7 @@ namespace LegendOnlineCefClient
                 upstreamOpened = true;
                 // The connection is wrapped only so Dispose closes both the TLS stream and the TCP
                 // client. It is disposed in the finally and never returned to the pool.
-                PooledUpstreamConnection upstreamConnection = new PooledUpstreamConnection(upstreamConnected.Item1, upstreamConnected.Item2);
+                PooledUpstreamConnection upstreamConnection = new PooledUpstreamConnection(upstreamConnected.Client, upstreamConnected.TlsStream);
                 Stream upstreamStream = upstreamConnection.TlsStream;
                 try
                 {
@@ -519,7 +519,7 @@ namespace LegendOnlineCefClient
             }
         }
 
-        private static async Task<(TcpClient, Stream)> OpenUpstreamConnectionAsync(string host, CancellationToken token)
+        private static async Task<(TcpClient Client, Stream TlsStream)> OpenUpstreamConnectionAsync(string host, CancellationToken token)
         {
             TcpClient upstreamClient = new TcpClient();
             try
@@ -583,7 +583,7 @@ namespace LegendOnlineCefClient
             builder.Append("Host: ").Append(host).Append("\r\n");
             foreach (var header in originalHeaders)
             {
-                string name = header.Item1;
+                string name = header.Key;
                 // Names in the dictionary are lower-case keys, so these comparisons are exact.
                 // Host and Content-Length are restated below, and hop-by-hop Connection headers
                 // are replaced.
@@ -595,7 +595,7 @@ namespace LegendOnlineCefClient
                 {
                     continue;
                 }
-                builder.Append(header.Item2).Append(": ").Append(header.Item3).Append("\r\n");
+                builder.Append(header.RawName).Append(": ").Append(header.Value).Append("\r\n");
             }
             if (body != null)
             {
@@ -1449,11 +1449,11 @@ namespace LegendOnlineCefClient
             builder.Append(statusLine).Append("\r\n");
             foreach (var header in headers)
             {
-                if (header.Item1 == "connection" || header.Item1 == "proxy-connection")
+                if (header.Key == "connection" || header.Key == "proxy-connection")
                 {
                     continue;
                 }
-                builder.Append(header.Item2).Append(": ").Append(header.Item3).Append("\r\n");
+                builder.Append(header.RawName).Append(": ").Append(header.Value).Append("\r\n");
             }
             // Connection headers from upstream are always replaced. Only the close-delimited case
             // sends "close".
@@ -1523,11 +1523,11 @@ namespace LegendOnlineCefClient
                 headerBuilder.Append(statusLine).Append("\r\n");
                 foreach (var header in headers)
                 {
-                    if (header.Item1 == "connection" || header.Item1 == "proxy-connection")
+                    if (header.Key == "connection" || header.Key == "proxy-connection")
                     {
                         continue;
                     }
-                    headerBuilder.Append(header.Item2).Append(": ").Append(header.Item3).Append("\r\n");
+                    headerBuilder.Append(header.RawName).Append(": ").Append(header.Value).Append("\r\n");
                 }
                 headerBuilder.Append("Connection: keep-alive\r\n\r\n");
 
@@ -1704,7 +1704,7 @@ namespace LegendOnlineCefClient
             /// flattened (key, raw name, value) tuples, but only when the static type is
             /// HeaderDictionary.
             /// </summary>
-            public new IEnumerator<(string, string, string)> GetEnumerator()
+            public new IEnumerator<(string Key, string RawName, string Value)> GetEnumerator()
             {
                 foreach (KeyValuePair<string, List<HeaderEntry>> pair in (IEnumerable<KeyValuePair<string, List<HeaderEntry>>>)this)
                 {
