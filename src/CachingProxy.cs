@@ -918,11 +918,10 @@ namespace LegendOnlineCefClient
 
             // JS syntax-compatibility fix for scripts of the game's hosts: the
             // content-type says JavaScript or the path ends in .js.
-            string requestUrlPath = path.IndexOf('?') >= 0 ? path.Substring(0, path.IndexOf('?')) : path;
-            bool contentTypeIsJs = headers.TryGetValue("content-type", out string ctValue2)
-                && (ctValue2.IndexOf("javascript", StringComparison.OrdinalIgnoreCase) >= 0
-                    || ctValue2.IndexOf("ecmascript", StringComparison.OrdinalIgnoreCase) >= 0);
-            bool bodyLooksLikeJs = contentTypeIsJs || LooksLikeJsPath(requestUrlPath);
+            bool contentTypeIsJs = contentTypeValue != null
+                && (contentTypeValue.IndexOf("javascript", StringComparison.OrdinalIgnoreCase) >= 0
+                    || contentTypeValue.IndexOf("ecmascript", StringComparison.OrdinalIgnoreCase) >= 0);
+            bool bodyLooksLikeJs = contentTypeIsJs || LooksLikeJsPath(path);
             bool needsJsRewrite = EnableJsonpPatch
                 && statusOk
                 && bodyLooksLikeJs
