@@ -663,8 +663,14 @@ namespace LegendOnlineCefClient
             {
                 return TlsUtilities.GetSupportedCipherSuites(Crypto, new[]
                 {
-                    0x1301, 0x1302, 0x1303,     // TLS 1.3
-                    0xC02B, 0xC02F, 0xC02C, 0xC030, 0xCCA9, 0xCCA8, 0xC013, 0xC014, 0x009C, 0x009D, 0x002F, 0x0035
+                    // TLS 1.3
+                    CipherSuite.TLS_AES_128_GCM_SHA256, CipherSuite.TLS_AES_256_GCM_SHA384, CipherSuite.TLS_CHACHA20_POLY1305_SHA256,
+                    CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256, CipherSuite.TLS_ECDHE_RSA_WITH_AES_128_GCM_SHA256,
+                    CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_256_GCM_SHA384, CipherSuite.TLS_ECDHE_RSA_WITH_AES_256_GCM_SHA384,
+                    CipherSuite.TLS_ECDHE_ECDSA_WITH_CHACHA20_POLY1305_SHA256, CipherSuite.TLS_ECDHE_RSA_WITH_CHACHA20_POLY1305_SHA256,
+                    CipherSuite.TLS_ECDHE_RSA_WITH_AES_128_CBC_SHA, CipherSuite.TLS_ECDHE_RSA_WITH_AES_256_CBC_SHA,
+                    CipherSuite.TLS_RSA_WITH_AES_128_GCM_SHA256, CipherSuite.TLS_RSA_WITH_AES_256_GCM_SHA384,
+                    CipherSuite.TLS_RSA_WITH_AES_128_CBC_SHA, CipherSuite.TLS_RSA_WITH_AES_256_CBC_SHA
                 });
             }
 
@@ -682,8 +688,8 @@ namespace LegendOnlineCefClient
 
             protected override IList<ServerName> GetSniServerNames()
             {
-                // Name type 0 is host_name, the only SNI type defined.
-                return new List<ServerName> { new ServerName(0, Encoding.ASCII.GetBytes(host)) };
+                // host_name is the only SNI name type defined.
+                return new List<ServerName> { new ServerName(NameType.host_name, Encoding.ASCII.GetBytes(host)) };
             }
         }
 
