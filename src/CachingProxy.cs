@@ -778,7 +778,7 @@ namespace LegendOnlineCefClient
                     // types, such as IP addresses, are skipped.
                     if (generalName.Count < 2) continue;
                     if (!(generalName[0] is int tag)) continue;
-                    if (tag != (int)Org.BouncyCastle.Asn1.X509.GeneralName.DnsName) continue;
+                    if (tag != Org.BouncyCastle.Asn1.X509.GeneralName.DnsName) continue;
                     if (!(generalName[1] is string dnsName)) continue;
                     if (DnsNameMatches(dnsName, host)) return true;
                 }
@@ -1359,7 +1359,7 @@ namespace LegendOnlineCefClient
                     // buffered so far are returned.
                     if (sizeLine == null || !long.TryParse(
                         sizeLine.Split(';')[0].Trim(),
-                        System.Globalization.NumberStyles.HexNumber,
+                        NumberStyles.HexNumber,
                         CultureInfo.InvariantCulture,
                         out chunkLength))
                     {
